@@ -177,7 +177,9 @@ namespace Updater
             // The timer restarts only after every field has been read, so the next interval counts
             // from the end of this refresh. For example, with a 10 minute interval and a 3 minute
             // read, the next refresh is due 13 minutes after this one started. This throws
-            // KeyNotFoundException if no timer was registered for the ID.
+            // KeyNotFoundException if no timer was registered for the ID. The timer takes the
+            // refresh minutes read above, which the instance dialog may have changed.
+            refreshTimers[instanceID].totalMinutes = refreshMinutes;
             refreshTimers[instanceID].Restart();
             UpdateStatusLabel("");
         }
@@ -208,8 +210,10 @@ namespace Updater
                 instance.ShowDialog();
                 if (instance.DialogResult.Value)
                 {
-                    // The refresh runs in the background, so the timing write below can happen
-                    // before the refresh finishes.
+                    // The factory reloads the instance so the Edit tab shows its new name and
+                    // refresh minutes. The refresh runs in the background, so the timing write
+                    // below can happen before the refresh finishes.
+                    updateInstanceFactory.AddInstance(tag);
                     RefreshInstance(tag);
                     int lastUnixTimeStamp = DatabaseInstance.Instance.ToUnixTimeStamp(DateTime.Now);
                     string sqlTiming = DatabaseInstance.Instance.UpdateInstanceTimingSQL(lastUnixTimeStamp, tag);
@@ -267,8 +271,9 @@ namespace Updater
                     DatabaseInstance.Instance.Execute(deleteHistory);
                     DatabaseInstance.Instance.Execute(deleteField);
                     DatabaseInstance.Instance.Execute(deleteInstance);
-                    // Only the dictionary entry and the factory entry are removed here. The timer
-                    // object itself is not touched.
+                    // The timer is stopped before its entry goes, so it no longer ticks for the
+                    // removed instance.
+                    refreshTimers[_item.instanceId].minuteTimer.Stop();
                     refreshTimers.Remove(_item.instanceId);
                     updateInstanceFactory.RemoveInstance(_item.instanceId);
                     RefreshListView();

@@ -150,6 +150,7 @@ namespace Updater
 
                 string sql3 = "DELETE FROM VALUE_HISTORY WHERE FIELD_ID=" + fieldID;
                 string sql2 = "DELETE FROM FIELD WHERE ID=" + fieldID;
+                DatabaseInstance.Instance.Execute(sql3);
                 DatabaseInstance.Instance.Execute(sql2);
             }
             UpdateFields();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Data.SQLite;
 using System.Linq;
 using System.Windows.Threading;
@@ -48,7 +49,7 @@ namespace Updater
 
         public void AddInstance(string instanceID)
         {
-            string sql = DatabaseInstance.Instance.FetchFieldByInstanceIDSQL(instanceID);
+            string sql = DatabaseInstance.Instance.FetchInstanceByIDSQL(instanceID);
             SQLiteDataReader rdr = DatabaseInstance.Instance.Query(sql);
             while (rdr.Read())
             {
@@ -184,6 +185,96 @@ namespace Updater
             this.minutesLeft = totalMinutes;
             this.minuteTimer.Start();
             this.state = "Waiting";
+        }
+    }
+
+    /// <summary>
+    /// One instance as the Edit tab and the instance dialog show it
+    /// </summary>
+    public class UpdateInstance
+    {
+        public string instanceId;
+        public string name { get; }
+        public int refreshMinutes { get; set; }
+        public string minutesLeft { get; }
+        public DateTime lastUpdated { get; }
+
+        public UpdateInstance(string id, string name, string status, int refreshMinutes, int lastRefresh, int lastUpdate, int minutesLeft)
+        {
+            this.instanceId = id;
+            this.name = name;
+            this.refreshMinutes = refreshMinutes;
+            this.minutesLeft = minutesLeft.ToString();
+            this.lastUpdated = DatabaseInstance.Instance.ToDateTime(lastUpdate);
+        }
+    }
+
+    /// <summary>
+    /// One field of an instance as a row of the View tab, or one value of its history
+    /// </summary>
+    public class InstanceField : INotifyPropertyChanged
+    {
+        public string fieldID;
+        public string instanceID;
+        public string url;
+        public int refreshMinutes;
+        public int minutesLeft;
+        public string name { get; }
+        public string fieldValue { get; set; }
+        public string oldValue { get; set; }
+        public string date { get; }
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public int MinutesLeft
+        {
+            get { return minutesLeft; }
+            set
+            {
+                minutesLeft = value;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("MinutesLeft"));
+            }
+        }
+
+        public InstanceField(string fieldID, string instanceID, string instanceName, string fieldName, string fieldValue, string valueHistory, int refreshMinutes, int minutesLeft, string url, string date)
+        {
+            this.fieldID = fieldID;
+            this.instanceID = instanceID;
+            this.name = instanceName + " - " + fieldName;
+            this.fieldValue = fieldValue;
+            this.oldValue = valueHistory;
+            this.refreshMinutes = refreshMinutes;
+            this.minutesLeft = minutesLeft;
+            this.url = url;
+            this.date = date;
+        }
+
+        public override string ToString()
+        {
+            return date + " " + fieldValue;
+        }
+    }
+
+    /// <summary>
+    /// A field being edited in the field dialog
+    /// </summary>
+    public class Field
+    {
+        public int fieldID;
+        public string instanceID;
+        public string xpath;
+        public string Name { get; set; }
+        public string URL { get; set; }
+        public string XPath { get { return xpath; } set { xpath = value; } }
+        public bool isDynamic { get; set; }
+
+        public Field(int fieldID, string name, string value, string xpath, string URL, string instanceID, string isDynamic)
+        {
+            this.fieldID = fieldID;
+            this.Name = name;
+            this.xpath = xpath;
+            this.URL = URL;
+            this.instanceID = instanceID;
+            this.isDynamic = isDynamic == "Y";
         }
     }
 }
