@@ -36,6 +36,7 @@ namespace Updater
                 string date = DatabaseInstance.Instance.ToDateTime(dateUnix).ToString();
                 fieldList.Add(new InstanceField(fieldID, instanceID, "", fieldName, valueHistory, "", 0, 0, fieldURL, date));
             }
+            rdr.Close();
             currentField = fieldList.Count > 0 ? fieldList[0] : null;
             historyListBox.ItemsSource = fieldList;
             historyListBox.Items.Refresh();

@@ -57,6 +57,15 @@ namespace Updater
             // The refresh runs on a thread-pool task so that page retrieval does not block the UI
             // thread. Controls are therefore touched only through the dispatcher.
             Task task = new Task(() => RefreshValues(instanceID));
+            // A refresh that throws shows its error in the status label, and the instance's timer,
+            // if it still has one, starts a full interval again.
+            task.ContinueWith(t => App.Current.Dispatcher.Invoke(() =>
+            {
+                UpdateStatusLabel("Refresh failed: " + t.Exception.GetBaseException().Message);
+                UpdateTimer timer;
+                if (refreshTimers.TryGetValue(instanceID, out timer))
+                    timer.Restart();
+            }), TaskContinuationOptions.OnlyOnFaulted);
             task.Start();
         }
         void RefreshTimerUpdate(object o, EventArgs e)
@@ -178,9 +187,13 @@ namespace Updater
             // from the end of this refresh. For example, with a 10 minute interval and a 3 minute
             // read, the next refresh is due 13 minutes after this one started. This throws
             // KeyNotFoundException if no timer was registered for the ID. The timer takes the
-            // refresh minutes read above, which the instance dialog may have changed.
-            refreshTimers[instanceID].totalMinutes = refreshMinutes;
-            refreshTimers[instanceID].Restart();
+            // refresh minutes read above, which the instance dialog may have changed. The timers
+            // are read on the UI thread, which alone adds and removes them.
+            App.Current.Dispatcher.Invoke(() =>
+            {
+                refreshTimers[instanceID].totalMinutes = refreshMinutes;
+                refreshTimers[instanceID].Restart();
+            });
             UpdateStatusLabel("");
         }
         void RefreshListView()
@@ -246,8 +259,7 @@ namespace Updater
             if (instanceListView.SelectedItems.Count > 0)
             {
                 string selectedInstanceID = ((UpdateInstance)instanceListView.SelectedItems[0]).instanceId;
-                Task task = new Task(() => RefreshValues(selectedInstanceID));
-                task.Start();
+                RefreshInstance(selectedInstanceID);
             }
         }
 

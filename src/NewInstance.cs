@@ -56,6 +56,7 @@ namespace Updater
                 currentInstance = new UpdateInstance(instanceID, name,status,refreshMinutes,lastRefresh,lastUpdated,minutesLeft);
                 modified = true;
             }
+            rdr.Close();
 
             SetUpInstance();
         }
