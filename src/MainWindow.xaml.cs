@@ -116,7 +116,7 @@ namespace Updater
             // These defaults of 1 minute and an empty name remain if no instance row matches the
             // ID. If several rows match, the last one read wins.
             int refreshMinutes = 1;
-            int minusLeft = 1;
+            int minutesLeft = 1;
             string name = "";
             string instanceSQL = DatabaseInstance.Instance.FetchInstanceByIDSQL(instanceID);
             using (var reader = DatabaseInstance.Instance.Query(instanceSQL))
@@ -125,7 +125,7 @@ namespace Updater
                 {
                     refreshMinutes = DatabaseInstance.Instance.FieldInt(reader, "REFRESH_MINUTES");
                     name = DatabaseInstance.Instance.FieldString(reader, "NAME");
-                    minusLeft = DatabaseInstance.Instance.FieldInt(reader, "MINUTES_LEFT");
+                    minutesLeft = DatabaseInstance.Instance.FieldInt(reader, "MINUTES_LEFT");
                 }
                 reader.Close();
             }
@@ -151,7 +151,7 @@ namespace Updater
 
                     if (!updateInstanceFactory.getInstanceFieldList().ContainsKey(id))
                     {
-                        updateInstanceFactory.AddField(instanceID, name, refreshMinutes, minusLeft);
+                        updateInstanceFactory.AddField(instanceID, name, refreshMinutes, minutesLeft);
                     }
 
                     // A null or empty reading counts as "nothing read" and keeps the stored value.
@@ -311,11 +311,9 @@ namespace Updater
         {
             if (viewInstanceListView.SelectedItems.Count > 0)
             {
-                // The history dialog is keyed by field ID, not instance ID, despite the variable
-                // name.
-                string instanceID = ((InstanceField)viewInstanceListView.SelectedItems[0]).fieldID;
-                HistoryDialog instanceDialog= new HistoryDialog(instanceID);
-                instanceDialog.ShowDialog();
+                string fieldID = ((InstanceField)viewInstanceListView.SelectedItems[0]).fieldID;
+                HistoryDialog historyDialog= new HistoryDialog(fieldID);
+                historyDialog.ShowDialog();
             }
         }
 
