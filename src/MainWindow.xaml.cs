@@ -31,7 +31,6 @@ namespace Updater
         void RefreshUI()
         {
             updateInstanceFactory.RefreshInstance();
-            List<UpdateInstance> filteredInsances = new List<UpdateInstance>();
             RefreshListView();
             foreach (var item in updateInstanceFactory.getList().Values)
             {
@@ -102,9 +101,8 @@ namespace Updater
             // tasks.
             App.Current.Dispatcher.Invoke(() =>
             {
-                string _text = text;
-                statusViewText.Text = _text;
-                statusEditText.Text = _text;
+                statusViewText.Text = text;
+                statusEditText.Text = text;
             });
 
         }

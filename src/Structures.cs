@@ -96,8 +96,7 @@ namespace Updater
 
         public void CleanFields(string instanceID)
         {
-            Dictionary<string, InstanceField> NnewInstanceFieldList = instanceFieldList.Where(inst => inst.Value.instanceID != instanceID).ToDictionary(inst => inst.Key, inst => inst.Value);
-            instanceFieldList = NnewInstanceFieldList;
+            instanceFieldList = instanceFieldList.Where(inst => inst.Value.instanceID != instanceID).ToDictionary(inst => inst.Key, inst => inst.Value);
         }
 
         public void RemoveInstance(string instanceID)
